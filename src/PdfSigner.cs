@@ -41,9 +41,9 @@ public static class PdfSigner
 
         public string GetEncryptionAlgorithm()
         {
-            // ECDSA is reported only when an EC private key is reachable. Otherwise the signer
-            // assumes RSA.
-            if (this._cert.GetECDsaPrivateKey() != null)
+            // An RSA key is looked for first; ECDSA is reported only when there is none and an EC
+            // private key is reachable. Otherwise the signer assumes RSA.
+            if (this._cert.GetRSAPrivateKey() == null && this._cert.GetECDsaPrivateKey() != null)
             {
                 return "ECDSA";
             }
