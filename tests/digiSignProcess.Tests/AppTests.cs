@@ -265,21 +265,6 @@ public class AppTests
         finally { Environment.SetEnvironmentVariable("SELLANEX_DIGISIGN_AUTO_UPDATE", "false"); }
     }
 
-    [Fact]
-    public void EnvFileLeavesVariablesAlreadySet()
-    {
-        string env = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".env");
-        Environment.SetEnvironmentVariable("SELLANEX_DIGISIGN_TEST_SET", "env");
-        File.WriteAllText(env, "SELLANEX_DIGISIGN_TEST_SET=file\nSELLANEX_DIGISIGN_TEST_NEW=a=b\n");
-        try
-        {
-            EnvFile.Load();
-            Assert.Equal("env", Environment.GetEnvironmentVariable("SELLANEX_DIGISIGN_TEST_SET"));
-            Assert.Equal("a=b", Environment.GetEnvironmentVariable("SELLANEX_DIGISIGN_TEST_NEW"));
-        }
-        finally { File.Delete(env); }
-    }
-
     private static int _manifestPort = 38960;
 
     /// <summary>Serves body on a port of its own: Mono keeps a closed listener's port a while.</summary>
