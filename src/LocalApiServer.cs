@@ -555,7 +555,7 @@ public class LocalApiServer
         catch
         {
             // A secondary guard in case the response is already closed or partly written, which
-            // makes the second write throw.
+            // makes the second write throw; the response is then aborted so its context is freed.
             try
             {
                 await this.WriteJson(ctx.Request, ctx.Response, new ApiResponse
@@ -566,6 +566,7 @@ public class LocalApiServer
             }
             catch
             {
+                ctx.Response.Abort();
             }
         }
         finally
@@ -582,8 +583,9 @@ public class LocalApiServer
 
     private async Task<string> ReadBody(HttpListenerRequest req)
     {
-        // Falls back to UTF-8 when the request declares no charset.
-        var encoding = req.ContentEncoding ?? Encoding.UTF8;
+        // Falls back to UTF-8 when the request declares no charset; ContentEncoding would give the
+        // system's ANSI code page then.
+        var encoding = (req.ContentType ?? "").IndexOf("charset", StringComparison.OrdinalIgnoreCase) >= 0 ? req.ContentEncoding : Encoding.UTF8;
         using (StreamReader reader = new StreamReader(req.InputStream, encoding))
         {
             return await reader.ReadToEndAsync();

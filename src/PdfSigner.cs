@@ -42,10 +42,15 @@ public static class PdfSigner
         public string GetEncryptionAlgorithm()
         {
             // An RSA key is looked for first; ECDSA is reported only when there is none and an EC
-            // private key is reachable. Otherwise the signer assumes RSA.
-            if (this._cert.GetRSAPrivateKey() == null && this._cert.GetECDsaPrivateKey() != null)
+            // private key is reachable. Otherwise the signer assumes RSA. Both key objects are
+            // disposed once looked at.
+            using (RSA rsa = this._cert.GetRSAPrivateKey())
+            using (ECDsa ecdsa = rsa == null ? this._cert.GetECDsaPrivateKey() : null)
             {
-                return "ECDSA";
+                if (ecdsa != null)
+                {
+                    return "ECDSA";
+                }
             }
             return "RSA";
         }
@@ -67,7 +72,12 @@ public static class PdfSigner
             {
                 if (ecdsa != null)
                 {
-                    return ecdsa.SignData(message, this._hashAlgorithmName);
+                    // SignData gives r||s; CMS takes the DER SEQUENCE of the two integers.
+                    byte[] rs = ecdsa.SignData(message, this._hashAlgorithmName);
+                    int half = rs.Length / 2;
+                    return new Org.BouncyCastle.Asn1.DerSequence(
+                        new Org.BouncyCastle.Asn1.DerInteger(new Org.BouncyCastle.Math.BigInteger(1, rs, 0, half)),
+                        new Org.BouncyCastle.Asn1.DerInteger(new Org.BouncyCastle.Math.BigInteger(1, rs, half, half))).GetDerEncoded();
                 }
             }
             // Reached when neither key type is accessible, for example when the token is unplugged

@@ -77,10 +77,8 @@ public static class SingleInstance
                 }
                 catch (Exception ex)
                 {
+                    // The listener keeps waiting, so later show requests are still answered.
                     AppLog.Error("Xử lý yêu cầu hiện cửa sổ lỗi", ex);
-                    // After the first exception from onShow the listener stops, and later show
-                    // requests go unanswered.
-                    break;
                 }
             }
         }) { IsBackground = true, Name = "SingleInstanceShowListener" }.Start();

@@ -131,20 +131,23 @@ public static class XadesSigner
             rsaKey.Dispose();
         }
 
-        // From here the signature is added to xmlDoc itself, so the caller's document is changed
-        // even if the later verify fails.
+        // From here the signature is added to xmlDoc itself; it is taken out again if the later
+        // verify fails.
         XmlElement computedSigEl = signedXml.GetXml();
 
         // KHÔNG dùng signNode.InnerXml = computedSigEl.GetXml().OuterXml —
         // serialize→parse lại làm SignedProperties lồng (ds:Object > ds:Object) biến mất.
-        signNode.AppendChild(xmlDoc.ImportNode(computedSigEl, true));
+        XmlNode appendedSig = signNode.AppendChild(xmlDoc.ImportNode(computedSigEl, true));
 
         // Verify tại chỗ: doc này (InnerXml serialize lại từ xmlDoc) đúng thứ bên nhận sẽ nhận.
         string resultXml = xmlDoc.InnerXml;
         // The check runs on the serialized string, after a reparse, just as a receiver would load
         // it. A failure returns the sentinel, not base64.
         if (!Verify(resultXml, sigId, cert))
+        {
+            signNode.RemoveChild(appendedSig);
             return ErrVerifyFailed;
+        }
 
         // Result is base64 of the UTF-8 bytes of the whole document, not only the signature.
         return Convert.ToBase64String(Encoding.UTF8.GetBytes(resultXml));

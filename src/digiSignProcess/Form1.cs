@@ -306,6 +306,10 @@ ShowInTaskbar = true;
 
         // ================= PANEL SWITCH =================
 
+        // Shared by the menu buttons, so switching panels creates no new fonts.
+        private readonly Font _menuFont = new Font("Segoe UI", 10f, FontStyle.Regular);
+        private readonly Font _menuFontBold = new Font("Segoe UI", 10f, FontStyle.Bold);
+
         private void ShowPanel(Panel target, Button activeBtn)
         {
             pnlCKS.Visible = false;
@@ -324,12 +328,12 @@ ShowInTaskbar = true;
                 if (b == null) continue;
                 b.BackColor = inactive;
                 b.ForeColor = inactiveText;
-                b.Font = new Font("Segoe UI", 10f, FontStyle.Regular);
+                b.Font = _menuFont;
             }
 
             activeBtn.BackColor = activeBg;
             activeBtn.ForeColor = activeText;
-            activeBtn.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
+            activeBtn.Font = _menuFontBold;
         }
 
         private void btnMenuCKS_Click(object sender, EventArgs e)

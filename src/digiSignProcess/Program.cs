@@ -21,15 +21,12 @@ namespace digiSignProcess
             if (args.Length > 0 && args[0].StartsWith("ontikdigisign://", StringComparison.OrdinalIgnoreCase))
                 protocolUrl = args[0];
 
-            // A second launch exits here rather than competing with the running window; with a
-            // protocol URL it exits without signalling, so the running instance receives neither
-            // the link nor a request to show itself.
+            // A second launch exits here rather than competing with the running window, after
+            // asking the running instance to show itself; a protocol URL is not handed over.
             if (!SingleInstance.TryAcquire())
             {
-                // Normal launch while already running: just surface the existing window.
-                // A protocol URL is not handed over to the running instance.
-                if (protocolUrl == null)
-                    SingleInstance.SignalExistingToShow();
+                // Launch while already running, plain or from a link: surface the existing window.
+                SingleInstance.SignalExistingToShow();
                 AppLog.Info("Sellanex DigiSign đã đang chạy — thoát bản mở thêm" + (protocolUrl != null ? " (mở từ trình duyệt)." : "."));
                 return;
             }

@@ -91,7 +91,15 @@ public class AppTests
         SingleInstance.ListenForShowRequests(ui.Form.ShowFromOtherInstance);
         SingleInstance.SignalExistingToShow();
         WaitFor(visible);
-        SingleInstance.Release();
+
+        // So does a second launch from a deep link, run on a thread that does not own the mutex.
+        ui.Ui(() => ui.Form.Close());
+        var held = typeof(SingleInstance).GetField("_mutex", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+        var second = new Thread(() => typeof(digiSignProcess.Form1).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "ontikdigisign://open?port=38920" } }));
+        second.Start();
+        Assert.True(second.Join(TimeSpan.FromSeconds(20)));
+        WaitFor(visible);
+        ((Mutex)held).ReleaseMutex();
 
         ui.Ui(() => ((Button)ui.Field("btnMenuAbout")).PerformClick());
         Assert.True(ui.Ui(() => ((Panel)ui.Field("pnlAbout")).Visible));

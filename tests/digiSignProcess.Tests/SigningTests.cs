@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -66,6 +68,18 @@ public class SigningTests : IClassFixture<ApiServer>
         cms.CheckSignature(true);
         Assert.Equal("Xác nhận", Encoding.UTF8.GetString(cms.ContentInfo.Content));
         Assert.Equal(Serial, cms.SignerInfos[0].Certificate.SerialNumber);
+
+        // A page that names no charset sends UTF-8, also to a program whose ANSI code page is not.
+        using (var app = new AppProcess("", psi => psi.EnvironmentVariables["LC_ALL"] = "C"))
+        {
+            var req = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + app.WaitPort() + "/sign/text");
+            req.Headers.Add("X-Api-Key", Key);
+            req.Content = new StringContent("{\"serial\":\"" + Serial + "\",\"payload\":\"Xác nhận\"}", Encoding.UTF8);
+            req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+            string res = new HttpClient().SendAsync(req).Result.Content.ReadAsStringAsync().Result;
+            cms.Decode(Convert.FromBase64String((string)JObject.Parse(res)["signed"]));
+            Assert.Equal("Xác nhận", Encoding.UTF8.GetString(cms.ContentInfo.Content));
+        }
     }
 
     [Fact]
