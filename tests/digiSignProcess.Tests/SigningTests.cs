@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -72,12 +70,7 @@ public class SigningTests : IClassFixture<ApiServer>
         // A page that names no charset sends UTF-8, also to a program whose ANSI code page is not.
         using (var app = new AppProcess("", psi => psi.EnvironmentVariables["LC_ALL"] = "C"))
         {
-            var req = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + app.WaitPort() + "/sign/text");
-            req.Headers.Add("X-Api-Key", Key);
-            req.Content = new StringContent("{\"serial\":\"" + Serial + "\",\"payload\":\"Xác nhận\"}", Encoding.UTF8);
-            req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-            string res = new HttpClient().SendAsync(req).Result.Content.ReadAsStringAsync().Result;
-            cms.Decode(Convert.FromBase64String((string)JObject.Parse(res)["signed"]));
+            cms.Decode(Convert.FromBase64String((string)Call(app.WaitPort(), "POST", "/sign/text", new { serial = Serial, payload = "Xác nhận" }, charset: false)["signed"]));
             Assert.Equal("Xác nhận", Encoding.UTF8.GetString(cms.ContentInfo.Content));
         }
     }

@@ -29,18 +29,19 @@ static class Support
     private static readonly HttpClient Http = new HttpClient();
     private static string _expiredSerial;
 
-    public static JObject Call(int port, string method, string path, object json = null, string key = Key, int status = 200)
+    public static JObject Call(int port, string method, string path, object json = null, string key = Key, int status = 200, bool charset = true)
     {
-        HttpResponseMessage res = Send(port, method, path, json, key);
+        HttpResponseMessage res = Send(port, method, path, json, key, charset);
         Assert.Equal(status, (int)res.StatusCode);
         return JObject.Parse(res.Content.ReadAsStringAsync().Result);
     }
 
-    public static HttpResponseMessage Send(int port, string method, string path, object json = null, string key = Key)
+    public static HttpResponseMessage Send(int port, string method, string path, object json = null, string key = Key, bool charset = true)
     {
         var req = new HttpRequestMessage(new HttpMethod(method), "http://127.0.0.1:" + port + path);
         if (key != null) req.Headers.Add("X-Api-Key", key);
         if (json != null) req.Content = new StringContent(JsonConvert.SerializeObject(json), Encoding.UTF8, "application/json");
+        if (json != null && !charset) req.Content.Headers.ContentType.CharSet = null;
         return Http.SendAsync(req).Result;
     }
 
