@@ -72,7 +72,9 @@ public class AppTests
     {
         var ui = new UiForm();
         int port = ui.Port;
-        Func<bool> visible = () => ui.Ui(() => ui.Form.Visible);
+        // Read off the UI thread: showing from the tray recreates the window handle on Mono, and an
+        // Invoke that lands in between fails.
+        Func<bool> visible = () => ui.Form.Visible;
 
         ui.Ui(() => ui.Form.Close());
         Assert.False(visible());
