@@ -1,27 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-
 using System.Drawing.Imaging;
 using System.IO;
-using System.IO.Pipes;
 using System.Linq;
 using System.Net;
-using System.Security;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Permissions;
 using System.Web;
 using System.Windows.Forms;
-using System.Xml.XPath;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using BouncyX509Ext = Org.BouncyCastle.X509.Extension;
-using BouncyNoParams = Org.BouncyCastle.Asn1.Cms.AttributeTable;
-using BouncyCertificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace digiSignProcess
 {
@@ -41,7 +28,6 @@ namespace digiSignProcess
 
         public Form1(string launchUri = null)
         {
-
             _launchUri = launchUri;
             InitializeComponent();
             ApplyBranding();
@@ -55,7 +41,7 @@ namespace digiSignProcess
         private void ApplyBranding()
         {
             string exeDir = Path.GetDirectoryName(Application.ExecutablePath) ?? "";
-    string webLogoPath = Path.Combine(exeDir, "app.ico");
+            string webLogoPath = Path.Combine(exeDir, "app.ico");
             string branding32 = Path.Combine(exeDir, "Branding", "sellanex-logo-on-32.png");
             string branding256 = Path.Combine(exeDir, "Branding", "sellanex-logo-on-256.png");
             string logoHeaderPath = Path.Combine(exeDir, "Branding", "sellanex-logo-header.png");
@@ -202,7 +188,6 @@ namespace digiSignProcess
 
         private LocalApiServer StartApiWithAutoPort(int preferredPort, int fromPort, int toPort, Signer signer, string apiKey)
         {
-
             var ports = new List<int>();
             if (preferredPort > 0) ports.Add(preferredPort);
             for (int p = fromPort; p <= toPort; p++)
@@ -260,7 +245,7 @@ namespace digiSignProcess
 
         private void notifyIcon1_MouseDoubleClick(object sender, MouseEventArgs e)
         {
-ShowInTaskbar = true;
+            ShowInTaskbar = true;
             Show();
             WindowState = FormWindowState.Normal;
             Activate();
@@ -492,7 +477,6 @@ ShowInTaskbar = true;
                 ProcessStartInfo psi = new ProcessStartInfo
                 {
                     FileName = "https://sellanex.example",
-
                     UseShellExecute = true
                 };
                 Process.Start(psi);
@@ -516,14 +500,14 @@ ShowInTaskbar = true;
             Activate();
         }
 
-        private void exitToolStripMenuItem_ClickAsync(object sender, EventArgs e)
+        private void exitToolStripMenuItem_Click(object sender, EventArgs e)
         {
             ExitApp();
-    }
+        }
 
         private void ExitApp()
         {
-          ReleaseResources();
+            ReleaseResources();
             Application.Exit();
         }
 
@@ -621,17 +605,15 @@ ShowInTaskbar = true;
                 catch { }
             }
 
-
             try
             {
-
                 _api = StartApiWithAutoPort(port, 38911, 38950, _signer, ResolveApiKey());
                 notifyIcon1.Text = "Sellanex DigiSign";
                 if (!string.IsNullOrEmpty(_launchUri))
                 {
                     AppLog.Info("Launched from browser.");
-                    ShowTrayBalloon("Sellanex DigiSign", 
-                        "Đã kích hoạt từ trình duyệt.\nỨng dụng sẵn sàng ký số.", 
+                    ShowTrayBalloon("Sellanex DigiSign",
+                        "Đã kích hoạt từ trình duyệt.\nỨng dụng sẵn sàng ký số.",
                         ToolTipIcon.None, 3000);
                 }
                 else
@@ -642,8 +624,8 @@ ShowInTaskbar = true;
             catch (Exception ex)
             {
                 AppLog.Error("Application startup failed.", ex);
-                ShowTrayBalloon("Sellanex DigiSign", 
-                    "Không thể khởi động ứng dụng ký số. Vui lòng kiểm tra file log.", 
+                ShowTrayBalloon("Sellanex DigiSign",
+                    "Không thể khởi động ứng dụng ký số. Vui lòng kiểm tra file log.",
                     ToolTipIcon.Error, 3000);
             }
 
@@ -670,7 +652,6 @@ ShowInTaskbar = true;
             }
             return "YOUR_LOCAL_API_KEY";
         }
-
 
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
         {

@@ -141,7 +141,7 @@ namespace digiSignProcess
 
             exitToolStripMenuItem.Name = "exitToolStripMenuItem";
             exitToolStripMenuItem.Text = "Thoát";
-            exitToolStripMenuItem.Click += exitToolStripMenuItem_ClickAsync;
+            exitToolStripMenuItem.Click += exitToolStripMenuItem_Click;
 
             // ============ HEADER (brand) ============
             pnlHeader.Dock = DockStyle.Top;
