@@ -176,7 +176,7 @@ public class LocalApiServer
             }
             // Trailing slashes are trimmed and case is lowered, so "/Sign/Text/" routes the same
             // as "/sign/text".
-            string path = (ctx.Request.Url.AbsolutePath ?? "").TrimEnd(new char[] { '/' }).ToLowerInvariant();
+            string path = (ctx.Request.Url.AbsolutePath ?? "").TrimEnd('/').ToLowerInvariant();
             // Any path starting with /sign counts as activity, even unknown ones that end in 404,
             // so the idle timestamp and busy flag stay consistent.
             if (path.StartsWith("/sign"))
@@ -229,8 +229,7 @@ public class LocalApiServer
             if (ctx.Request.HttpMethod == "POST" && path == "/sign/text")
             {
                 string text = await ReadBody(ctx.Request);
-                SignTextRequest req = (
-                    SignTextRequest)JsonConvert.DeserializeObject(text, typeof(SignTextRequest));
+                SignTextRequest req = JsonConvert.DeserializeObject<SignTextRequest>(text);
                 // payload may be empty but not null. An empty string passes on to the signer.
                 if (req == null || string.IsNullOrEmpty(req.serial) || req.payload == null)
                 {
@@ -282,8 +281,7 @@ public class LocalApiServer
             if (ctx.Request.HttpMethod == "POST" && path == "/sign/detached")
             {
                 string detachedJson = await ReadBody(ctx.Request);
-                SignDetachedRequest dreq = (
-                    SignDetachedRequest)JsonConvert.DeserializeObject(detachedJson, typeof(SignDetachedRequest));
+                SignDetachedRequest dreq = JsonConvert.DeserializeObject<SignDetachedRequest>(detachedJson);
                 if (dreq == null || string.IsNullOrEmpty(dreq.serial) || string.IsNullOrEmpty(dreq.contentBase64))
                 {
                     await this.WriteJson(ctx.Request, ctx.Response, new ApiResponse
@@ -336,10 +334,9 @@ public class LocalApiServer
             }
             if (ctx.Request.HttpMethod == "POST" && path == "/sign/xml")
             {
-                string text2 = await ReadBody(ctx.Request);
-                SignXmlRequest req2 = (
-                    SignXmlRequest)JsonConvert.DeserializeObject(text2, typeof(SignXmlRequest));
-                if (req2 == null || string.IsNullOrEmpty(req2.serial) || string.IsNullOrEmpty(req2.payloadBase64) || string.IsNullOrEmpty(req2.xpathdata) || string.IsNullOrEmpty(req2.xpathsign))
+                string xmlJson = await ReadBody(ctx.Request);
+                SignXmlRequest xmlReq = JsonConvert.DeserializeObject<SignXmlRequest>(xmlJson);
+                if (xmlReq == null || string.IsNullOrEmpty(xmlReq.serial) || string.IsNullOrEmpty(xmlReq.payloadBase64) || string.IsNullOrEmpty(xmlReq.xpathdata) || string.IsNullOrEmpty(xmlReq.xpathsign))
                 {
                     await this.WriteJson(ctx.Request, ctx.Response, new ApiResponse
                     {
@@ -348,9 +345,9 @@ public class LocalApiServer
                     }, 400);
                     return;
                 }
-                // Resolve returns null for an unrecognised standard. A missing standard presumably
-                // falls back to the configured default.
-                string standard = SignSettings.Resolve(req2.standard);
+                // Resolve returns null for an unrecognised standard. A missing standard falls back
+                // to the configured default.
+                string standard = SignSettings.Resolve(xmlReq.standard);
                 if (standard == null)
                 {
                     await this.WriteJson(ctx.Request, ctx.Response, new ApiResponse
@@ -364,11 +361,11 @@ public class LocalApiServer
                 await this._signLock.WaitAsync(token);
                 try
                 {
-                    string result2 = this._signer.SignXmlBase64(req2.payloadBase64, req2.serial, req2.xpathdata, req2.xpathsign, standard);
+                    string xmlResult = this._signer.SignXmlBase64(xmlReq.payloadBase64, xmlReq.serial, xmlReq.xpathdata, xmlReq.xpathsign, standard);
                     // The signer reports these outcomes as sentinel strings. The sentinel checks
                     // must come before the success branch or a sentinel would be returned as
                     // signed data.
-                    if (result2 == "0")
+                    if (xmlResult == "0")
                     {
                         await this.WriteJson(ctx.Request, ctx.Response, new ApiResponse
                         {
@@ -377,7 +374,7 @@ public class LocalApiServer
                         }, 200);
                         return;
                     }
-                    if (result2 == "XPATH_DATA_NOT_FOUND")
+                    if (xmlResult == "XPATH_DATA_NOT_FOUND")
                     {
                         await this.WriteJson(ctx.Request, ctx.Response, new ApiResponse
                         {
@@ -386,7 +383,7 @@ public class LocalApiServer
                         }, 200);
                         return;
                     }
-                    if (result2 == "XPATH_SIGN_PARENT_NOT_FOUND")
+                    if (xmlResult == "XPATH_SIGN_PARENT_NOT_FOUND")
                     {
                         await this.WriteJson(ctx.Request, ctx.Response, new ApiResponse
                         {
@@ -395,7 +392,7 @@ public class LocalApiServer
                         }, 200);
                         return;
                     }
-                    if (result2 == "XADES_VERIFY_FAILED")
+                    if (xmlResult == XadesSigner.ErrVerifyFailed)
                     {
                         await this.WriteJson(ctx.Request, ctx.Response, new ApiResponse
                         {
@@ -404,7 +401,7 @@ public class LocalApiServer
                         }, 200);
                         return;
                     }
-                    if (string.IsNullOrEmpty(result2))
+                    if (string.IsNullOrEmpty(xmlResult))
                     {
                         await this.WriteJson(ctx.Request, ctx.Response, new ApiResponse
                         {
@@ -416,7 +413,7 @@ public class LocalApiServer
                     await this.WriteJson(ctx.Request, ctx.Response, new ApiResponse
                     {
                         ok = true,
-                        signed = result2
+                        signed = xmlResult
                     }, 200);
                     return;
                 }
@@ -428,8 +425,7 @@ public class LocalApiServer
             if (ctx.Request.HttpMethod == "POST" && path == "/sign/pdf")
             {
                 string pdfJson = await ReadBody(ctx.Request);
-                SignPdfRequest pdfReq = (
-                    SignPdfRequest)JsonConvert.DeserializeObject(pdfJson, typeof(SignPdfRequest));
+                SignPdfRequest pdfReq = JsonConvert.DeserializeObject<SignPdfRequest>(pdfJson);
                 if (pdfReq == null || string.IsNullOrEmpty(pdfReq.serial) || string.IsNullOrEmpty(pdfReq.base64pdf))
                 {
                     await this.WriteJson(ctx.Request, ctx.Response, new ApiResponse
@@ -490,8 +486,7 @@ public class LocalApiServer
             if (ctx.Request.HttpMethod == "POST" && path == "/sign/pdf/hash")
             {
                 string hashJson = await ReadBody(ctx.Request);
-                SignPdfHashRequest hashReq = (
-                    SignPdfHashRequest)JsonConvert.DeserializeObject(hashJson, typeof(SignPdfHashRequest));
+                SignPdfHashRequest hashReq = JsonConvert.DeserializeObject<SignPdfHashRequest>(hashJson);
                 if (hashReq == null || string.IsNullOrEmpty(hashReq.serial) || string.IsNullOrEmpty(hashReq.base64hash))
                 {
                     await this.WriteJson(ctx.Request, ctx.Response, new ApiResponse
