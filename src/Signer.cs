@@ -189,13 +189,13 @@ public class Signer
 
         // The Reference points at this Id, so a node without one gets a generated Id; the document
         // is changed even if signing later fails.
-        string nodeId2 = xmlNodeToSign.GetAttribute("Id");
-        if (string.IsNullOrEmpty(nodeId2))
+        string nodeId = xmlNodeToSign.GetAttribute("Id");
+        if (string.IsNullOrEmpty(nodeId))
         {
             // The leading underscore keeps the Id a valid XML name, since a GUID may start with a
             // digit.
-            nodeId2 = "_" + System.Guid.NewGuid().ToString("N").ToUpperInvariant();
-            xmlNodeToSign.SetAttribute("Id", nodeId2);
+            nodeId = "_" + Guid.NewGuid().ToString("N").ToUpperInvariant();
+            xmlNodeToSign.SetAttribute("Id", nodeId);
         }
 
         var signNode = xmlDoc.SelectSingleNode(xpathSign) as XmlElement;
@@ -216,45 +216,45 @@ public class Signer
         }
 
         if (NormalizeStandard(standard) == StandardXades)
-            return XadesSigner.Sign(xmlDoc, cert, xmlNodeToSign, signNode, nodeId2);
+            return XadesSigner.Sign(xmlDoc, cert, xmlNodeToSign, signNode, nodeId);
 
-        string sigId = "SIG-" + nodeId2;
+        string sigId = "SIG-" + nodeId;
         SignedXml signedXml = new SignedXml(xmlDoc);
         // Only the private key is set; the signature algorithm is left to SignedXml's default for
         // that key type.
         signedXml.SigningKey = cert.PrivateKey;
         signedXml.Signature.Id = sigId;
 
-        XmlDocument docSigPro = new XmlDocument();
-        XmlElement elSigPro = docSigPro.CreateElement("SignatureProperties", xmlDoc.NamespaceURI);
-        XmlElement elSigPro2 = docSigPro.CreateElement("SignatureProperty");
-        elSigPro2.SetAttribute("Target", "#" + sigId);
-        XmlNode newElementD = docSigPro.CreateNode(XmlNodeType.Element, "", "SigningTime", "");
+        XmlDocument docSigProps = new XmlDocument();
+        XmlElement elSigProps = docSigProps.CreateElement("SignatureProperties", xmlDoc.NamespaceURI);
+        XmlElement elSigProp = docSigProps.CreateElement("SignatureProperty");
+        elSigProp.SetAttribute("Target", "#" + sigId);
+        XmlNode elSigningTime = docSigProps.CreateNode(XmlNodeType.Element, "", "SigningTime", "");
         // SigningTime is local time with no offset.
-        newElementD.InnerText = System.DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
-        elSigPro2.AppendChild(newElementD);
-        elSigPro.AppendChild(elSigPro2);
-        docSigPro.AppendChild(elSigPro);
+        elSigningTime.InnerText = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
+        elSigProp.AppendChild(elSigningTime);
+        elSigProps.AppendChild(elSigProp);
+        docSigProps.AppendChild(elSigProps);
 
         DataObject dataObject = new DataObject();
         dataObject.Id = "Obj-" + sigId;
-        dataObject.Data = docSigPro.ChildNodes;
+        dataObject.Data = docSigProps.ChildNodes;
         signedXml.AddObject(dataObject);
 
-        Reference reference = new Reference();
-        reference.Uri = "#" + nodeId2;
-        reference.DigestMethod = SignedXml.XmlDsigSHA256Url;
+        Reference dataRef = new Reference();
+        dataRef.Uri = "#" + nodeId;
+        dataRef.DigestMethod = SignedXml.XmlDsigSHA256Url;
         // The enveloped transform drops the Signature element from the digest, which matters when
         // signNode is inside the signed node.
-        reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
-        signedXml.AddReference(reference);
+        dataRef.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+        signedXml.AddReference(dataRef);
 
-        Reference reference2 = new Reference();
-        reference2.Uri = "#Obj-" + sigId;
-        reference2.DigestMethod = SignedXml.XmlDsigSHA256Url;
+        Reference objectRef = new Reference();
+        objectRef.Uri = "#Obj-" + sigId;
+        objectRef.DigestMethod = SignedXml.XmlDsigSHA256Url;
         // A second reference covers the SignatureProperties object, so changing SigningTime breaks
         // the signature.
-        signedXml.AddReference(reference2);
+        signedXml.AddReference(objectRef);
 
         KeyInfo keyInfo = new KeyInfo();
         KeyInfoX509Data keyInfoData = new KeyInfoX509Data(cert);
