@@ -175,8 +175,8 @@ public sealed class UpdateService : IDisposable
             state.attempts++;
             SaveState(state);
             AppLog.Info("Installing update " + manifest.version + " (attempt " + state.attempts + ").");
-            var h2 = InstallReady;
-            if (h2 != null) h2(setupPath, manifest.version);
+            var h = InstallReady;
+            if (h != null) h(setupPath, manifest.version);
         }
         catch (Exception ex)
         {

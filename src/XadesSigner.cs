@@ -213,7 +213,7 @@ public static class XadesSigner
         signedSigProps.AppendChild(signingTimeEl);
 
         XmlElement sigCert = X(d, "SigningCertificate");
-        XmlElement cert1 = X(d, "Cert");
+        XmlElement certEl = X(d, "Cert");
 
         XmlElement certDigest = X(d, "CertDigest");
         XmlElement digestMethod = Ds(d, "DigestMethod");
@@ -234,9 +234,9 @@ public static class XadesSigner
         issuerSerial.AppendChild(issuerName);
         issuerSerial.AppendChild(serialNumber);
 
-        cert1.AppendChild(certDigest);
-        cert1.AppendChild(issuerSerial);
-        sigCert.AppendChild(cert1);
+        certEl.AppendChild(certDigest);
+        certEl.AppendChild(issuerSerial);
+        sigCert.AppendChild(certEl);
         signedSigProps.AppendChild(sigCert);
 
         return qualPropsEl;
@@ -310,7 +310,7 @@ public static class XadesSigner
     /// cách phân giải Id của SignedXml, rồi tìm theo thuộc tính Id duy nhất.</summary>
     private class XadesSignedXml : SignedXml
     {
-        public override System.Xml.XmlElement GetIdElement(XmlDocument document, string idValue)
+        public override XmlElement GetIdElement(XmlDocument document, string idValue)
         {
             // The known SignedProperties element wins, even though it is not in the document being
             // signed.
